@@ -210,11 +210,16 @@ namespace VisionRunner.Services
             {
                 var request = new CommandRequest(SupportedCommands.QUIT);
 
-                _ = SendReceiveNonBlocking(request, 5000);
+                try
+                {
+                    _ = SendReceiveNonBlocking(request, 5000);
+                }
+                finally
+                {
+                    DisposeResources();
 
-                DisposeResources();
-
-                IsOpen = false;
+                    IsOpen = false;
+                }
             }
             catch (Exception ex)
             {
@@ -302,7 +307,7 @@ namespace VisionRunner.Services
 
         public bool IsServerReady()
         {
-            var response = SendReceive(new CommandRequest(SupportedCommands.CHECKIFREADY));
+            var response = SendReceive(new CommandRequest(SupportedCommands.CHECKIFREADY), _visionCliSettings?.ConnectionTimeout * 1000);
             ValidateCommandResponse(response);
             return response.IsReady;
         }

@@ -2,6 +2,7 @@ using IDEA.CommonModels.Models;
 using IDEA.Settings.Manager;
 using IDEA.Settings.Models;
 using System.Diagnostics;
+using System.Net.Sockets;
 using VisionRunner.Models.Commands;
 using VisionRunner.Notifications;
 using VisionRunner.Services.Properties;
@@ -78,6 +79,28 @@ namespace VisionRunner.Services.Tests
 
             Assert.True(service.IsOpen);
             Assert.True(service.IsServerReady());
+        }
+
+        [Fact]
+        public void Open_WhenServerNeverAnswers_StopsWaitingAndCloseReleases()
+        {
+            var silentListener = TcpListener.Create(5558);
+            silentListener.Start();
+            SetVisionSettings(new CLIsettings { Enabled = true, Connection = "localhost:5558", ExePath = _serverExePath, ConnectionTimeout = 1 });
+            using var service = new VisionRunnerService();
+
+            try
+            {
+                Assert.True(Task.Run(service.Open).Wait(TimeSpan.FromSeconds(10)));
+
+                service.Close();
+
+                Assert.False(service.IsOpen);
+            }
+            finally
+            {
+                silentListener.Stop();
+            }
         }
 
         [Fact]
