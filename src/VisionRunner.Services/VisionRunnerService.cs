@@ -141,7 +141,7 @@ namespace VisionRunner.Services
 
         private Process GetCLIrunningProcess(string ip, int port, string processExePath)
         {
-            var cliRunningProcesses = GetcliRunningProcesses().ToList();
+            var cliRunningProcesses = GetCLIrunningProcesses().ToList();
             if (cliRunningProcesses.Count > 1)
             {
                 KillOpenedServerProcessesIfAny();
@@ -236,7 +236,7 @@ namespace VisionRunner.Services
 
         private static void KillOpenedServerProcessesIfAny()
         {
-            var processes = GetcliRunningProcesses();
+            var processes = GetCLIrunningProcesses();
             if (!processes.Any())
             {
                 return;
@@ -265,7 +265,7 @@ namespace VisionRunner.Services
             Thread.Sleep(100);
         }
 
-        private static IEnumerable<Process> GetcliRunningProcesses()
+        private static IEnumerable<Process> GetCLIrunningProcesses()
         {
             return Process.GetProcessesByName(_cliProcessName);
         }
